@@ -174,7 +174,7 @@ namespace DiskSpeedTest.Benchmark
             // Path.GetPathRoot returns "D:\" for a local path, so DriveRoot is brought to the same
             // form. "D:" and "D:\" both become "D:\" before comparing.
             string root = Path.GetPathRoot(Path.GetFullPath(options.TestPath));
-            string expected = options.DriveRoot.TrimEnd('\\') + "\\";
+            string expected = options.DriveRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!string.Equals(root, expected, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("测试文件必须位于所选磁盘上。");
             // Sequential transfers must be whole 4 KB units, at least 4096 bytes, so each request
