@@ -14,3 +14,4 @@ fi
 export LD_LIBRARY_PATH="$stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_PATH="$stubs/bin${MONO_PATH:+:$MONO_PATH}"
 export DISKSPEEDTEST_DEVICES="${DISKSPEEDTEST_DEVICES:-$stubs/devices}"
+export FONTCONFIG_FILE="$stubs/fonts.conf"
