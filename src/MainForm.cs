@@ -118,7 +118,7 @@ namespace DiskSpeedTest
             content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             content.RowStyles.Add(new RowStyle(SizeType.Absolute, 186F));
             content.RowStyles.Add(new RowStyle(SizeType.Absolute, 76F));
-            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 130F));
+            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 160F));
             content.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             content.Controls.Add(BuildSettingsGroup(), 0, 0);
             content.Controls.Add(BuildButtonsGroup(), 0, 1);

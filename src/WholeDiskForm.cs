@@ -110,8 +110,8 @@ namespace DiskSpeedTest
             content.Padding = new Padding(12, 4, 12, 8);
             content.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             content.RowStyles.Add(new RowStyle(SizeType.Absolute, 150F));
-            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 68F));
-            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 132F));
+            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 76F));
+            content.RowStyles.Add(new RowStyle(SizeType.Absolute, 160F));
             content.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             content.Controls.Add(BuildDiskGroup(), 0, 0);
             content.Controls.Add(BuildButtonsGroup(), 0, 1);
@@ -365,7 +365,12 @@ namespace DiskSpeedTest
             _resultBox.Text = "整盘读取 / 坏道扫描为只读操作。" + Environment.NewLine +
                 "选择物理磁盘后，点击“整盘读取测速”或“坏道扫描”。" + Environment.NewLine +
                 "测试会从磁盘 0 号扇区开始，按顺序读取到磁盘末尾。" + Environment.NewLine;
-            group.Controls.Add(_resultBox);
+            // As in MainForm: a panel between the group and the text box keeps Mono from laying
+            // the box out one line high.
+            Panel holder = new Panel();
+            holder.Dock = DockStyle.Fill;
+            holder.Controls.Add(_resultBox);
+            group.Controls.Add(holder);
             return group;
         }
 

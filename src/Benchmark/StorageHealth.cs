@@ -18,17 +18,22 @@ namespace DiskSpeedTest.Benchmark
         /// <summary>
         /// Windows' storage WMI classes report the drive's own SMART verdict and counters, so no
         /// vendor command is needed. Many disks (USB bridges, most HDDs for wear) report no
-        /// counters at all; those values stay null.
+        /// counters at all; those values stay null. WQL takes no parameters, so the queries carry
+        /// no value and the disk's row is picked here by its DeviceId.
         /// </summary>
         public static StorageHealthInfo Query(PhysicalDiskInfo disk)
         {
-            string where = " WHERE DeviceId = '" + disk.Number + "'";
+            string id = disk.Number.ToString();
             object health = null, wear = null, temperature = null, hours = null;
-            PhysicalDiskInventory.Query(PhysicalDiskInventory.StorageScope, "SELECT HealthStatus FROM MSFT_PhysicalDisk" + where, row => health = row["HealthStatus"]);
+            PhysicalDiskInventory.Query(PhysicalDiskInventory.StorageScope, "SELECT DeviceId, HealthStatus FROM MSFT_PhysicalDisk", row =>
+            {
+                if (Convert.ToString(row["DeviceId"]) == id) health = row["HealthStatus"];
+            });
             try
             {
-                PhysicalDiskInventory.Query(PhysicalDiskInventory.StorageScope, "SELECT Wear, Temperature, PowerOnHours FROM MSFT_StorageReliabilityCounter" + where, row =>
+                PhysicalDiskInventory.Query(PhysicalDiskInventory.StorageScope, "SELECT DeviceId, Wear, Temperature, PowerOnHours FROM MSFT_StorageReliabilityCounter", row =>
                 {
+                    if (Convert.ToString(row["DeviceId"]) != id) return;
                     wear = row["Wear"];
                     temperature = row["Temperature"];
                     hours = row["PowerOnHours"];

@@ -1,8 +1,9 @@
 // STAND-IN for WMI (System.Management), for running DiskSpeedTest under Mono on Linux, where WMI does
-// not exist. Only the members the program calls. It answers "SELECT ... FROM Class [WHERE Prop = v]" for
-// Win32_DiskDrive, MSFT_PhysicalDisk and MSFT_StorageReliabilityCounter with one row per stand-in disk
-// $DISKSPEEDTEST_DEVICES/PhysicalDriveN.ini: that file's Key=Value pairs, plus Index and DeviceId = N and
-// Size = the length of PhysicalDriveN.img. Any other class has no rows; the scope is not looked at.
+// not exist. Only the members the program calls. It answers "SELECT ... FROM Class" (no WHERE: the
+// program picks its rows by their values) for Win32_DiskDrive, MSFT_PhysicalDisk and
+// MSFT_StorageReliabilityCounter with one row per stand-in disk $DISKSPEEDTEST_DEVICES/PhysicalDriveN.ini:
+// that file's Key=Value pairs, plus Index and DeviceId = N and Size = the length of PhysicalDriveN.img.
+// Any other class has no rows; the scope is not looked at.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -40,7 +41,7 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
-            Match match = Regex.Match(_query, @"^\s*SELECT\s+.+?\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?([^']*?)'?)?\s*$", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(_query, @"^\s*SELECT\s+.+?\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!match.Success) throw new ArgumentException("Invalid query: " + _query);
             var rows = new List<ManagementBaseObject>();
             string folder = Environment.GetEnvironmentVariable("DISKSPEEDTEST_DEVICES");
@@ -59,8 +60,6 @@ namespace System.Management
                     properties["Index"] = number;
                     properties["DeviceId"] = number.ToString();
                     properties["Size"] = File.Exists(image) ? new FileInfo(image).Length : 0L;
-                    if (match.Groups[2].Success && !string.Equals(Convert.ToString(properties.TryGetValue(match.Groups[2].Value, out object value) ? value : null),
-                        match.Groups[3].Value, StringComparison.OrdinalIgnoreCase)) continue;
                     rows.Add(new ManagementBaseObject(properties));
                 }
             }
