@@ -713,6 +713,11 @@ namespace DiskSpeedTest
                 SetRunning(false);
                 _cts?.Dispose();
                 _cts = null;
+                if (_closeWhenDone)
+                {
+                    _allowClose = true;
+                    BeginInvoke(new Action(Close));
+                }
             }
         }
 
@@ -754,8 +759,17 @@ namespace DiskSpeedTest
                         return;
                     }
                     // The UTF8Encoding(true) argument writes a byte-order mark. This lets editors
-                    // detect UTF-8 for the Chinese text.
-                    File.WriteAllText(dialog.FileName, _lastReport, new UTF8Encoding(true));
+                    // detect UTF-8 for the Chinese text. A failed write is reported here: the
+                    // fallback below is only for a save dialog that cannot be shown.
+                    try
+                    {
+                        File.WriteAllText(dialog.FileName, _lastReport, new UTF8Encoding(true));
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, "保存报告失败：" + Environment.NewLine + ex.Message, "整盘读取 / 坏道扫描", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        return;
+                    }
                     MessageBox.Show(this, "报告已保存：" + Environment.NewLine + dialog.FileName, "整盘读取 / 坏道扫描", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
@@ -850,15 +864,15 @@ namespace DiskSpeedTest
                 builder.AppendLine();
                 builder.AppendLine(noun + "列表（最多显示 100 个）：");
                 // At most 100 entries are listed. The remaining count below is BadBlocks minus the
-                // list length, because the list may hold fewer entries than the total count.
+                // entries shown, because the list may hold fewer or more entries than are shown.
                 foreach (BadBlockInfo block in result.BadBlockList.Take(100))
                 {
                     // Each offset is written in both decimal and hex, next to its LBA.
                     builder.AppendLine("  偏移 " + block.Offset + " (0x" + block.Offset.ToString("X") + ")  LBA " + block.Lba + "  " + block.Size + " B  " + block.Error);
                 }
-                if (result.BadBlocks > result.BadBlockList.Count)
+                if (result.BadBlocks > Math.Min(result.BadBlockList.Count, 100))
                 {
-                    builder.AppendLine("  ... 其余 " + (result.BadBlocks - result.BadBlockList.Count) + " 个未显示");
+                    builder.AppendLine("  ... 其余 " + (result.BadBlocks - Math.Min(result.BadBlockList.Count, 100)) + " 个未显示");
                 }
             }
             else
@@ -873,8 +887,8 @@ namespace DiskSpeedTest
         }
 
         /// <summary>
-        /// While a run is active, the first close is always cancelled. It only sets _closeWhenDone
-        /// and cancels the token. The finally blocks of the read and scan methods then set
+        /// While a run is active, the first close is cancelled. It only sets _closeWhenDone and
+        /// cancels the token. The finally blocks of the read, scan and health methods then set
         /// _allowClose and close again, and this handler returns early on that second pass without
         /// asking.
         /// </summary>
@@ -893,8 +907,9 @@ namespace DiskSpeedTest
                 return;
             }
             // The close is cancelled even after "Yes", so the window stays until the worker has
-            // stopped and the UI state has been reset.
-            e.Cancel = true;
+            // stopped and the UI state has been reset. A run that ended while the question was open
+            // has already passed its finally block, so the window closes now.
+            e.Cancel = _running;
             _closeWhenDone = true;
             _stopButton.Enabled = false;
             _statusLabel.Text = "正在停止…";

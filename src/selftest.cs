@@ -370,7 +370,7 @@ namespace DiskSpeedTest
         {
             var paths = new[]
             {
-                Path.GetFullPath(path),
+                path,
                 Path.Combine(Environment.CurrentDirectory, "disk-test-output.txt"),
                 Path.Combine(Path.GetTempPath(), "disk-test-output.txt")
             }.Distinct(StringComparer.OrdinalIgnoreCase);
@@ -378,7 +378,7 @@ namespace DiskSpeedTest
             {
                 try
                 {
-                    var directory = Path.GetDirectoryName(item);
+                    var directory = Path.GetDirectoryName(Path.GetFullPath(item));
                     if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
                     // The UTF-8 byte order mark lets text readers detect the encoding of the
                     // Chinese text.
