@@ -212,7 +212,7 @@ namespace DiskSpeedTest.Benchmark
             long written = 0;
             // The preparation block is capped at 4 MiB and never below 4 KB. For example, a 16 MiB
             // sequential block prepares in 4 MiB writes.
-            int block = (int)Math.Min(options.BlockSize, 4 * 1024 * 1024);
+            int block = Math.Min(options.BlockSize, 4 * 1024 * 1024);
             block = Math.Max(block, RandomBlockSize);
             using (var buffer = new AlignedBuffer(block))
             {
@@ -225,7 +225,7 @@ namespace DiskSpeedTest.Benchmark
                     while (written < total)
                     {
                         token.ThrowIfCancellationRequested();
-                        int requested = (int)Math.Min((long)block, total - written);
+                        int requested = (int)Math.Min(block, total - written);
                         file.Write(buffer.Pointer, requested);
                         written += requested;
                         TimeSpan now = watch.Elapsed;
@@ -305,7 +305,7 @@ namespace DiskSpeedTest.Benchmark
                     while (done < total)
                     {
                         token.ThrowIfCancellationRequested();
-                        int requested = (int)Math.Min((long)block, total - done);
+                        int requested = (int)Math.Min(block, total - done);
                         // A tail shorter than 4 KB is not transferred, so Bytes can end slightly
                         // below TestSizeBytes.
                         if (requested < RandomBlockSize) break;
