@@ -370,14 +370,14 @@ namespace DiskSpeedTest.Benchmark
                     // pushing the data out.
                     if (write) file.Flush();
                     watch.Stop();
-                    double avg = Math.Max(0.000001, watch.Elapsed.TotalSeconds);
-                    double average = done / 1000000.0 / avg;
+                    double elapsedSeconds = Math.Max(0.000001, watch.Elapsed.TotalSeconds);
+                    double average = done / 1000000.0 / elapsedSeconds;
                     // The second-half speed is bytes after the midpoint divided by time after the
                     // midpoint, and that time includes the final flush. Example: 1000 MB in 1.0 s
                     // with the midpoint at 500 MB after 0.4 s gives a first half of 1250 MB/s and
                     // a second half of 500 / 0.6 ≈ 833 MB/s.
-                    if (write && halfSeconds > 0 && halfSeconds < avg)
-                        secondHalf = (done - halfDone) / 1000000.0 / (avg - halfSeconds);
+                    if (write && halfSeconds > 0 && halfSeconds < elapsedSeconds)
+                        secondHalf = (done - halfDone) / 1000000.0 / (elapsedSeconds - halfSeconds);
                     // Only read phases get this extra final report. Write phases rely on the
                     // completion report Run sends afterwards.
                     if (done > 0 && !write)
@@ -509,9 +509,9 @@ namespace DiskSpeedTest.Benchmark
                     // include pushing the data out.
                     if (write) file.Flush();
                     watch.Stop();
-                    double avg = Math.Max(0.000001, watch.Elapsed.TotalSeconds);
-                    double average = bytes / 1000000.0 / avg;
-                    double resultIops = operations / avg;
+                    double elapsedSeconds = Math.Max(0.000001, watch.Elapsed.TotalSeconds);
+                    double average = bytes / 1000000.0 / elapsedSeconds;
+                    double resultIops = operations / elapsedSeconds;
                     // Example: 5000 ms over 50000 operations gives 0.1 ms.
                     double latency = watch.Elapsed.TotalMilliseconds / Math.Max(1, operations);
                     Report(progress, new BenchmarkProgress
