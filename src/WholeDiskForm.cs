@@ -781,9 +781,9 @@ namespace DiskSpeedTest
                     File.WriteAllText(fallback, _lastReport, new UTF8Encoding(true));
                     MessageBox.Show(this, "保存对话框不可用，报告已保存到：" + Environment.NewLine + fallback, "整盘读取 / 坏道扫描", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(this, "保存报告失败：" + Environment.NewLine + ex2.Message, "整盘读取 / 坏道扫描", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    MessageBox.Show(this, "保存报告失败：" + Environment.NewLine + ex.Message, "整盘读取 / 坏道扫描", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
         }
@@ -843,7 +843,7 @@ namespace DiskSpeedTest
         {
             // IsSsd is a nullable bool. False selects the track wording, true selects the block
             // wording, and null (unknown) uses both.
-            string noun = result.Disk.IsSsd == false ? "坏道" : ((result.Disk.IsSsd == true ? "坏块" : "坏块/坏道"));
+            string noun = result.Disk.IsSsd == false ? "坏道" : (result.Disk.IsSsd == true ? "坏块" : "坏块/坏道");
             StringBuilder builder = new StringBuilder();
             builder.AppendLine("整盘" + noun + "扫描（只读）");
             builder.AppendLine("============================================================");
